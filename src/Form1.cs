@@ -43,7 +43,7 @@ namespace HydraDownloaderUI
         public NotifyIcon        notifyIcon;
         public System.Windows.Forms.Timer timerExecute;
         public static TextWriterTraceListener logfile = null;
-        public static string exePath = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+        public static string exePath = Application.StartupPath;
         private static long totalSize = 0;
         private ToolStripMenuItem checkUpdateToolStripMenuItem;
         protected override void Dispose(bool disposing)
@@ -51,6 +51,7 @@ namespace HydraDownloaderUI
             if (disposing && (components != null))
             {
                 components.Dispose();
+                notifyIcon.Dispose();
             }
             base.Dispose(disposing);
         }
@@ -210,6 +211,7 @@ namespace HydraDownloaderUI
         public Form1(String[] args, bool bShow)
         {
             InitializeComponent();
+            CreateHandle();
             showUpdateButton                   = bShow;
             checkUpdateToolStripMenuItem.Visible = bShow;
             //redirect log file
