@@ -61,7 +61,7 @@ namespace HydraDownloaderUI.Tests
 
         static void waitFor(Func<bool> condition)
         {
-            for (int i = 0; i < 300 && !condition(); i++)
+            for (int i = 0; i < 500 && !condition(); i++)
             {
                 Thread.Sleep(200);
             }
@@ -170,6 +170,24 @@ namespace HydraDownloaderUI.Tests
             finally
             {
                 File.Delete(setting);
+            }
+        }
+
+        [Fact]
+        public void IntervalRepeatsTheCheck()
+        {
+            startServer();
+            File.WriteAllText(clientFile, "framework/a.bin\ndriver/b.inf\n");
+            Process program = start(Path.Combine(programFolder, "HydraDownloaderUI.exe"), home, "url=" + url, "clientFile=" + clientFile, "interval=01");
+            try
+            {
+                waitFor(() => File.Exists(Path.Combine(home, "FDAutoUpdate.ini")));
+                File.WriteAllText(clientFile, String.Empty);
+                waitFor(downloaded);
+            }
+            finally
+            {
+                program.Kill();
             }
         }
 
