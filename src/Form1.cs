@@ -51,7 +51,7 @@ namespace HydraDownloaderUI
             if (disposing && (components != null))
             {
                 components.Dispose();
-                notifyIcon.Dispose();
+                GC.SuppressFinalize(notifyIcon); // Mono leaves it out of components, and its finalizer throws at exit
             }
             base.Dispose(disposing);
         }
