@@ -10,6 +10,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Text;
 using HydraDownloaderUI;
 using Newtonsoft.Json.Linq;
 
@@ -37,7 +38,7 @@ namespace HydraDownloader
                 using (WebClient client = new WebClient())
                 {
                     Uri url = new Uri(parameters["url"]);
-                    JObject update = JObject.Parse(client.Encoding.GetString(client.UploadData(new Uri(url, "update/"), File.ReadAllBytes(clientFile))));
+                    JObject update = JObject.Parse(Encoding.UTF8.GetString(client.UploadData(new Uri(url, "update/"), File.ReadAllBytes(clientFile))));
                     foreach (JProperty category in update.Properties())
                     {
                         foreach (JObject item in (JArray)category.Value["filelist"])
