@@ -289,10 +289,19 @@ namespace HydraDownloaderUI
             }
             return bRet;
         }
+        private Thread downloadThread = null;
         public void startDownload(StringDictionary args)
         {
-            Thread th = new Thread(dowload);
-            th.Start(args);
+            lock (this)
+            {
+                if (downloadThread != null && downloadThread.IsAlive)
+                {
+                    Program.logIt("There is a update running now");
+                    return;
+                }
+                downloadThread = new Thread(dowload);
+                downloadThread.Start(args);
+            }
             timerExecute.Interval = updateInter;
             timerExecute.Start();
         }
@@ -615,7 +624,7 @@ namespace HydraDownloaderUI
                 timerExecute.Stop();
                 this.Dispose();
                 _quit = true;
-                if (bRunOnce)
+                if (bRunOnce && !bparamError)
                 {
                     if (bDownload)
                     {
@@ -696,7 +705,7 @@ namespace HydraDownloaderUI
             Program.logIt("System auto execute the server update");
             if (!bUpdateRunning)
             {
-                dowload(_args);
+                startDownload(_args);
             }
             else
             {
@@ -758,6 +767,7 @@ namespace HydraDownloaderUI
         private void startTimer()
         {
             g_time.AutoReset = true;
+            g_time.Elapsed -= monitorUpdateEvent;
             g_time.Elapsed += monitorUpdateEvent;
             g_time.Interval = 20 * 1000; // 20seconds
             g_time.Start();
@@ -769,7 +779,7 @@ namespace HydraDownloaderUI
             String DownloadTemp = Path.Combine(exePath, "DownloadTemp");
             long ndSize = CalculateFolderSize(DownloadTemp);
             Program.logIt(String.Format("get DownloadTemp size {0},need download size {1}", ndSize, totalSize));  
-            percentage = (int)(ndSize  * 100 / totalSize);
+            percentage = totalSize > 0 ? (int)(ndSize  * 100 / totalSize) : 0;
             Program.logIt(String.Format("current download percentage {0}", percentage));  
 
             if (percentage == 0)
@@ -849,7 +859,7 @@ namespace HydraDownloaderUI
                     for(int i=0;i<aryStr.Length;i++)
                     {
                         string jsonkey = aryStr[i];
-                        if (jsonObj[jsonkey]["filelist"] != null)
+                        if (jsonObj[jsonkey] != null && jsonObj[jsonkey]["filelist"] != null)
                         {
                             JArray jsonArray = (JArray)jsonObj[jsonkey]["filelist"];
 

@@ -56,7 +56,12 @@ namespace HydraDownloaderUI
             // Created with initial ownership so a second launch finds it through OpenExisting. The
             // handle is kept in a static field so the mutex is not collected while the process
             // runs.
-            _m = new System.Threading.Mutex(true, strMutexName);
+            _m = new System.Threading.Mutex(true, strMutexName, out found);
+            if (!found)
+            {
+                logIt("There is hydraDownloaderUI is running now");
+                Environment.Exit(100000);
+            }
 
             //read manuUpdate value from config.ini
             String strIniFilePath = Path.Combine(Environment.GetEnvironmentVariable("APSTHOME"), "config.ini");

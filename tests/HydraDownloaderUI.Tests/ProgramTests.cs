@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
@@ -47,6 +48,7 @@ namespace HydraDownloaderUI.Tests
         {
             ProcessStartInfo info = new ProcessStartInfo("mono", String.Join(" ", new[] { program }.Concat(args).Select(a => "\"" + a + "\"")));
             info.UseShellExecute = false;
+            info.RedirectStandardOutput = true;
             info.EnvironmentVariables["APSTHOME"] = home;
             info.EnvironmentVariables["TMPDIR"] = home;
             return Process.Start(info);
@@ -217,6 +219,23 @@ namespace HydraDownloaderUI.Tests
             {
                 program.Kill();
             }
+        }
+
+        [Fact]
+        public void EventSetDuringADownloadStartsNoSecondOne()
+        {
+            startServer();
+            writeConfig("true");
+            new operateINIFile(Path.Combine(home, "FDManuUpdate.ini")).IniWriteValue("download", "manuDownloadComplete", "false");
+            // The other program set the event before the start: the program sees it while its first download runs.
+            Directory.CreateDirectory(Path.Combine(home, "kernel32-events"));
+            File.WriteAllText(Path.Combine(home, "kernel32-events", "manuUpdate_event"), "1");
+            Assert.Equal(0, run("url=" + url, "clientFile=" + clientFile, "once"));
+            server.Kill();
+            String served = server.StandardOutput.ReadToEnd();
+            server = null;
+            // One check and one downloader, each posting the client file once.
+            Assert.Equal(2, Regex.Matches(served, "POST update/").Count);
         }
     }
 }
