@@ -767,14 +767,14 @@ namespace HydraDownloaderUI
         private void startTimer()
         {
             g_time.AutoReset = true;
-            g_time.Elapsed -= monitorUpdateEvent;
-            g_time.Elapsed += monitorUpdateEvent;
+            g_time.Elapsed -= updateDownloadPercentage;
+            g_time.Elapsed += updateDownloadPercentage;
             g_time.Interval = 20 * 1000; // 20seconds
             g_time.Start();
 
         }
 
-        public void monitorUpdateEvent(object sender, System.Timers.ElapsedEventArgs e)
+        public void updateDownloadPercentage(object sender, System.Timers.ElapsedEventArgs e)
         {
             String DownloadTemp = Path.Combine(exePath, "DownloadTemp");
             long ndSize = CalculateFolderSize(DownloadTemp);
