@@ -239,15 +239,14 @@ namespace HydraDownloaderUI
         {
             try
             {
-                IntPtr hWait2 = IntPtr.Zero;
-                String eventName2 = "manuUpdate_event";
-                hWait2 = win32API.CreateEvent(IntPtr.Zero, true, false, eventName2);
+                String eventName = "manuUpdate_event";
+                IntPtr hWait = win32API.CreateEvent(IntPtr.Zero, true, false, eventName);
 
-                if (hWait2 != IntPtr.Zero)
+                if (hWait != IntPtr.Zero)
                 {
                     while (!_quit)
                     {
-                        if (win32API.WaitForSingleObject(hWait2, 0) == 0)
+                        if (win32API.WaitForSingleObject(hWait, 0) == 0)
                         {
                             Program.logIt("ManuUpdate event has been set");
                             startDownload(_args);
@@ -382,20 +381,20 @@ namespace HydraDownloaderUI
         {
             if (showUpdateButton)
             {
-                string ret1 = readFDManuUpdateValue();
-                Program.logIt("read from FDManuUpdate.ini manuDownloadComplete is " + ret1);
-                int ret2 = getManualUpdate();
-                if (ret2 == 0)
+                string manuDownloadComplete = readFDManuUpdateValue();
+                Program.logIt("read from FDManuUpdate.ini manuDownloadComplete is " + manuDownloadComplete);
+                int manualUpdate = getManualUpdate();
+                if (manualUpdate == 0)
                 {
                     UpdateContent(true);
                     showUpdateButton = true;
                 }
-                else if (ret2==1)
+                else if (manualUpdate==1)
                 {
                     UpdateContent(false);
                     showUpdateButton = false;
                 }
-                if (String.Compare(ret1, "false", true) == 0 || ret2 == 1)
+                if (String.Compare(manuDownloadComplete, "false", true) == 0 || manualUpdate == 1)
                 {
                     callDownload(obj);
                 }
@@ -414,9 +413,9 @@ namespace HydraDownloaderUI
             }
             else
             {
-                string filepath = readLocalconfig();
-                int ret     = getManualUpdate();
-                if (String.IsNullOrEmpty(filepath) || ret == 1)
+                string manuUpdate = readLocalconfig();
+                int manualUpdate = getManualUpdate();
+                if (String.IsNullOrEmpty(manuUpdate) || manualUpdate == 1)
                 {
                     callDownload(obj);
                 }
@@ -429,7 +428,7 @@ namespace HydraDownloaderUI
                     }
                     else
                     {
-                        if (ret == 0)
+                        if (manualUpdate == 0)
                         {
                             UpdateContent(true);
                             showUpdateButton = true;
@@ -441,19 +440,19 @@ namespace HydraDownloaderUI
         }
         public String readLocalconfig()
         {
-            String filepath = String.Empty;
+            String manuUpdate = String.Empty;
             try
             {
                 string folder = Environment.GetEnvironmentVariable("APSTHOME");
                 string filename = Path.Combine(folder, "config.ini");
                 operateINIFile opreate = new operateINIFile(filename);
-                filepath = opreate.IniReadValue("config", "manuUpdate");
+                manuUpdate = opreate.IniReadValue("config", "manuUpdate");
             }
             catch (Exception e)
             {
 
             }
-            return filepath;
+            return manuUpdate;
         }
         public void setFDManuUpdateValue(String strValue)
         {
