@@ -889,8 +889,7 @@ namespace HydraDownloaderUI
                 //check url is https or not
                 if (url.ToLower().StartsWith("https"))
                 {
-                    // TLS 1.0, TLS 1.1 (768) and TLS 1.2 (3072); the latter two have no named value in .NET 4.0
-                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | (SecurityProtocolType)768 | (SecurityProtocolType)3072;
+                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                 }
 
                 Uri uri = new Uri(new Uri(url), "update/");
