@@ -908,8 +908,7 @@ namespace HydraDownloaderUI
 
                 string Response = string.Empty;
                 HttpWebResponse httpResponse = (HttpWebResponse)request.GetResponse();
-                var reader = new StreamReader(httpResponse.GetResponseStream());
-                using (StreamReader sw = reader)
+                using (StreamReader sw = new StreamReader(httpResponse.GetResponseStream()))
                 {
                     Response = sw.ReadToEnd();
                     sw.Close();

@@ -35,7 +35,7 @@ namespace HydraDownloaderUI
             {
                 _m = Mutex.OpenExisting(strMutexName);
             }
-            catch (WaitHandleCannotBeOpenedException waitHandleCannotBeOpenedException)
+            catch (WaitHandleCannotBeOpenedException)
             {
                 // The mutex does not exist, so no other copy is running. The flag is inverted:
                 // true here means "go ahead".
